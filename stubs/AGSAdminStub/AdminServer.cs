@@ -179,7 +179,7 @@ namespace AGSAdminStub
                     return Error("Directory '" + match.Groups[1].Value + "' does not exist.");
                 return directory;
             }
-            if ((match = Regex.Match(path, "^/services/?$")).Success)
+            if (Regex.IsMatch(path, "^/services/?$"))
                 return Folder("/");
             if ((match = Regex.Match(path, "^/services/(?:([^/.]+)/)?([^/]+\\.[^/.]+)(?:/(edit|Start|Stop))?$")).Success)
                 return ServiceRequest(match.Groups[1].Success ? match.Groups[1].Value : "/", match.Groups[2].Value, match.Groups[3].Value, form);
