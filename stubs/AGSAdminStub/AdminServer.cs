@@ -164,7 +164,7 @@ namespace AGSAdminStub
                     return RegisterDirectory(form);
             }
 
-            if ((match = Regex.Match(path, "^/services/types/[^/]+/types$")).Success)
+            if (Regex.IsMatch(path, "^/services/types/[^/]+/types$"))
             {
                 var types = _extensions.Keys.Select(name => new Dictionary<string, object> {
                     { "Name", name },
