@@ -67,7 +67,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
         {
             log4net.Config.XmlConfigurator.Configure();
 
-            // Add the certificate hanlder allowing all certificates.
+            // Add the certificate hanlder allowing valid certificates only.
             ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
 
             // URLEncode the password because of a problem in the AGS REST Authentication
@@ -119,7 +119,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
 
             NameValueCollection nvc = new NameValueCollection();
             nvc.Add("f", "pjson");
-            nvc.Add("username", _user);
+            nvc.Add("username", HttpUtility.UrlDecode(_user));
             string response = HttpAdminRestRequest("/security/users/getPrivilege", nvc);
 
             Dictionary<string, object> privilegeDic = _serializer.Deserialize<Dictionary<string, object>>(response);
@@ -448,7 +448,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
             string response = EditService(service, config);
 
             var responseDic = _serializer.Deserialize<Dictionary<string, object>>(response);
-            string status = responseDic["status"] as string;
+            string status = responseDic.ContainsKey("status") ? responseDic["status"] as string : null;
 
             if (status == null)
             {
@@ -605,7 +605,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
             string parameters = "";
             foreach (string key in nvc.Keys)
             {
-                parameters += string.Format("{0}={1}&", key, nvc[key]);
+                parameters += string.Format("{0}={1}&", key, HttpUtility.UrlEncode(nvc[key]));
             }
 
             // encode the parameters and send the request
@@ -716,6 +716,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
             }
             finally
             {
+                if (wresp != null) wresp.Close();
                 httpWebRequest = null;
             }
 
@@ -723,8 +724,8 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
         }
 
         /// <summary>
-        /// Workaround for self-signed certificates
-        /// Basically disables verification for any ssl certificates
+        /// Accepts valid ssl certificates only.
+        /// A self-signed certificate must be trusted on this machine.
         /// </summary>
         private static bool ValidateRemoteCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors policyErrors)
         {
@@ -736,7 +737,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
             if (policyErrors == SslPolicyErrors.RemoteCertificateNotAvailable)
                 return false;
 
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -861,7 +862,8 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
             if (extensions == null || extensions.Count == 0)
                 return false;
             
-            return extensions.Keys.Contains(soeName);
+            var registered = extensions.ContainsKey("extensions") ? extensions["extensions"] as ArrayList : null;
+            return registered != null && registered.Cast<Dictionary<string, object>>().Any(extension => soeName.Equals(extension["name"]));
         }
     }
 }

@@ -155,7 +155,7 @@ namespace AGSAdminStub
                 case "/services/types/extensions/update":
                     return RegisterExtension(form["id"], path.EndsWith("/update"));
                 case "/services/types/extensions":
-                    return _extensions.ToDictionary(e => e.Key, e => (object)new Dictionary<string, object> { { "itemID", e.Value } });
+                    return new Dictionary<string, object> { { "extensions", _extensions.Keys.Select(name => new Dictionary<string, object> { { "name", name } }).ToArray() } };
                 case "/system/configstore":
                     return new Dictionary<string, object> { { "type", "FILESYSTEM" }, { "connectionString", _siteFile }, { "status", "Ready" } };
                 case "/mode":

@@ -5,6 +5,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using AGSAdminStub;
 using ESRI.PS.A4IConfigUtil.AGSAdmin;
@@ -61,6 +62,7 @@ namespace ESRI.PS.A4IConfigUtil.Tests
         public void LoginTellsAdministratorsFromOthersAndRefusesAWrongPassword()
         {
             Assert.True(Connect().IsAdminCredential());
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(this, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
             Assert.False(new AGSAdminRestServiceHandler("publisher", "publish", _url).IsAdminCredential());
 
             var ex = Assert.Throws<ArgumentException>(() => new AGSAdminRestServiceHandler(Admin, "wrong", _url));
@@ -130,12 +132,14 @@ namespace ESRI.PS.A4IConfigUtil.Tests
             Assert.Throws<ApplicationException>(() => handler.SetSOEProperty(service, "ConfigDir", @"C:\a4i\config"));
 
             handler.RegisterExtension(DeploySOE(handler));
-            Assert.EndsWith("success", handler.SetSOEProperty(service, "ConfigDir", @"C:\a4i\config"));
+            Assert.EndsWith("success", handler.SetSOEProperty(service, "ConfigDir", @"C:\R&D\a4i+config"));
 
             var extensions = (IEnumerable)_server.Service("Inspire", "ProtectedSites.MapServer")["extensions"];
             var soe = new JsonExtension(extensions.Cast<Dictionary<string, object>>().Single(e => _soeName.Equals(e["typeName"])));
             Assert.True(soe.enabled);
-            Assert.Equal(@"C:\a4i\config", soe.properties["ConfigDir"]);
+            Assert.Equal(@"C:\R&D\a4i+config", soe.properties["ConfigDir"]);
+            soe.enabled = true;
+            Assert.True(soe.enabled);
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin.JsonObjects
                 bool enable = false;
                 if (_dic.ContainsKey("enabled"))
                 {
-                    Boolean.TryParse(_dic["enabled"] as string, out enable);
+                    Boolean.TryParse(Convert.ToString(_dic["enabled"]), out enable);
                 }
                 return enable;
             }
