@@ -106,7 +106,7 @@ namespace ESRI.PS.A4IConfigUtil
             InitializeComponent();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void BtnConfigure_Click(object sender, RoutedEventArgs e)
         {
             // Set before Close so the flag is already true when the caller resumes after
             // ShowDialog.
@@ -114,7 +114,7 @@ namespace ESRI.PS.A4IConfigUtil
             this.Close();
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }
