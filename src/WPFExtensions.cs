@@ -34,9 +34,7 @@ namespace ESRI.PS.A4IConfigUtil
             var source = PresentationSource.FromVisual(visual) as HwndSource;
             // Lets a WPF window act as the owner of Windows Forms dialogs, which take an
             // IWin32Window.
-            System.Windows.Forms.IWin32Window win = new OldWindow(source.Handle);
-
-            return win;
+            return new OldWindow(source.Handle);
 
         }
 

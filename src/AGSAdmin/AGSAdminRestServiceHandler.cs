@@ -696,10 +696,10 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
             try
             {
                 wresp = httpWebRequest.GetResponse();
-                Stream stream2 = wresp.GetResponseStream();
-                StreamReader reader2 = new StreamReader(stream2);
+                Stream responseStream = wresp.GetResponseStream();
+                StreamReader responseReader = new StreamReader(responseStream);
 
-                string response = reader2.ReadToEnd();
+                string response = responseReader.ReadToEnd();
 
                 _logger.Info(string.Format("File uploaded, server response is: {0}", response));
 
@@ -707,7 +707,7 @@ namespace ESRI.PS.A4IConfigUtil.AGSAdmin
             }
             catch (Exception ex)
             {
-                _logger.Error(string.Format("Error uploading file:" + ex.Message));
+                _logger.Error("Error uploading file:" + ex.Message);
                 if (wresp != null)
                 {
                     wresp.Close();
